@@ -1,0 +1,9 @@
+namespace Megalith.Model
+{
+    public class Descriptor : Entity
+    {
+        public string Goal { get; set; }
+
+        public int Generation { get; set; }
+    }
+}

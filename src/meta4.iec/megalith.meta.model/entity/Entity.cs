@@ -1,0 +1,7 @@
+namespace Megalith.Model
+{
+    public class Entity : IEntity
+    {
+        public string Name { get; set; }
+    }
+}
