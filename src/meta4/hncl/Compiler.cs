@@ -38,6 +38,15 @@ namespace Megalith.Tools.Hncl
         public int Param;
     }
 
+    /// <summary>
+    /// Lexeme read from the source
+    /// </summary>
+    public class Lexeme
+    {
+        public int typecode;
+        public int param;
+    }
+
     class DigitalProcessor
     {
         List<DRule> FRules;

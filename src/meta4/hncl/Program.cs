@@ -21,6 +21,8 @@ namespace Megalith.Tools.Hncl
 
         static void Main(string[] args)
         {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+
             var exePath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
 
             FCompiler.LoadGrammar(exePath + "/hnc.digital", exePath + "/hnc.grammar");

@@ -1,0 +1,6 @@
+namespace Megalith.Model
+{
+    public interface IEntity
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Megalith.Meta
+{
+    public enum Severity
+    {
+        Warning,
+        Error
+    }
+}
