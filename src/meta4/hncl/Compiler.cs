@@ -697,7 +697,7 @@ namespace Megalith.Tools.Hncl
                                 }
                                 else
                                 {
-                                    if (sbuf[2] == '*' && sbuf[sbuf.Length - 1] == '*')
+                                    if (sbuf[1] == '*' && sbuf[sbuf.Length - 1] == '*')
                                         lex.param = 67;
                                     else
                                         lex.param = 52;
@@ -819,7 +819,7 @@ namespace Megalith.Tools.Hncl
 
         public Tuple<string, int> GetLineWithError()
         {
-            var backup_counter = counter;
+            var backup_counter = counter - 1;
 
             while (backup_counter > 0 && source[backup_counter] != '\n')
                 backup_counter -= 1;
