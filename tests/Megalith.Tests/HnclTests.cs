@@ -51,6 +51,8 @@ namespace Megalith.Tests
 
             using (var process = Process.Start(start))
             {
+                if (!process.WaitForExit(30000))
+                    process.Kill();
                 var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
@@ -100,14 +102,15 @@ namespace Megalith.Tests
         }
 
         [Fact]
-        public void BadFormIsReportedAndTheFormsAfterItStillCompile()
+        public void EachBadFormIsReportedAndNoObjectFileIsWritten()
         {
-            var output = Compile("bad", "(int32 a)\n(typedef \"oops\")\n(string b)\n");
+            var output = Compile("bad", "(int32 a)\n(typedef \"oops\")\n(string b)\n(int32 (c))\n");
 
             Assert.Contains("[ERROR] Error at line 2, char 16", output);
             Assert.Contains("(typedef \"oops\"^", output);
-            Assert.Contains("[OK] Writing object file", output);
-            Assert.Equal(new[] { "b", "a" }, ReadObject("bad").Identifiers);
+            Assert.Contains("[ERROR] Error at line 4, char 9", output);
+            Assert.DoesNotContain("[OK]", output);
+            Assert.False(File.Exists(Path.Combine(FFolder, "out", "bad.object")));
         }
 
         [Theory]
@@ -124,11 +127,12 @@ namespace Megalith.Tests
         [Fact]
         public void EachKindOfVariableReachesTheGrammarAsItsOwnTerm()
         {
-            Compile("vars", "(rule r ?f <- (order ?x ? $? $?rest ?*g*) => (print ?x))\n");
+            Compile("vars", "(rule r ?f <- (order ?x ? $? $?rest ?*g*) => (print ?x $a))\n");
 
-            // 31, 32, 33: ?name, $?name, ?*name*; 158, 159: the wildcards ? and $? in a pattern
-            var rules = ReadObject("vars").Rules;
+            // 31, 32, 33: ?name, $?name, ?*name*; 158, 159: the wildcards ? and $? in a pattern; a $ with no ? is a name
+            var (rules, identifiers, _) = ReadObject("vars");
             Assert.Equal(new[] { 31, 32, 33, 159, 158, 31 }, rules.Where(r => r >= 31 && r <= 33 || r == 158 || r == 159));
+            Assert.Contains("$a", identifiers);
         }
     }
 }

@@ -556,7 +556,7 @@ namespace Megalith.Tools.Hncl
                         }
                     case '-':
                         {
-                            if (source[counter - 1] == '<')
+                            if (counter > 1 && source[counter - 1] == '<' && source[counter - 2] != '<')
                             {
                                 DetectLexemeCode("<-");
                                 counter++;
@@ -621,7 +621,8 @@ namespace Megalith.Tools.Hncl
 
                             FStringConsts.Add(source.Substring(skip, counter - skip));
 
-                            counter++;
+                            if (counter < length)
+                                counter++;
                             DetectLexemeCode("<string>");
                             return;
                         }
@@ -645,10 +646,11 @@ namespace Megalith.Tools.Hncl
                                 sbuf += source[counter];
                             }
 
-                            counter++;
+                            if (counter < length)
+                                counter++;
 
                             lex.param = cd_identy;
-                            Identy.Push(((int)sbuf[0]).ToString());
+                            Identy.Push(((int)sbuf.FirstOrDefault()).ToString());
 
                             return;
                         }
@@ -738,7 +740,7 @@ namespace Megalith.Tools.Hncl
 
                                 return;
                             }
-                            break;
+                            goto default;
                         }
                     case '0':
                         {
@@ -1077,7 +1079,8 @@ namespace Megalith.Tools.Hncl
         /// </summary>
         public void SetTextToParse(string text)
         {
-            source = text;
+            // the lexer looks one character ahead: a '\0' after the text stands for its end
+            source = text + '\0';
             counter = 0;
             length = text.Length;
         }

@@ -30,18 +30,21 @@ namespace Megalith.Tools.Hncl
 
             var logFilePath = args[0];
             var refFilePath = args[1];
-            var objFilePath = refFilePath.Replace(".object", ".href");
+            var objFilePath = Path.ChangeExtension(refFilePath, ".href");
+
+            FOutputRoot = Path.GetDirectoryName(Path.GetFullPath(refFilePath));
+            FReferencesRoot = FOutputRoot;
 
             if (args.Length > 2)
             {
                 FReferencesRoot = args[2];
-                FOutputRoot = Path.GetDirectoryName(refFilePath);
             }
 
             FCompiler.SetTextToParse(File.ReadAllText(logFilePath));
 
             // разбор файла
             var x = FCompiler.Parse();
+            var succeeded = x == Compiler.parse_success;
 
             while (x != Compiler.parse_success)
             {
@@ -54,13 +57,13 @@ namespace Megalith.Tools.Hncl
             }
 
             // если все успешно выполнено, то записать откомпилированный в байт-код файл
-            if (x == Compiler.parse_success)
+            if (succeeded)
             {
                 if (args.Length >= 2)
                 {
                     Console.WriteLine("[OK] Writing object file {0}", refFilePath);
 
-                    using (var writer = new BinaryWriter(File.OpenWrite(refFilePath)))
+                    using (var writer = new BinaryWriter(File.Create(refFilePath)))
                     {
                         writer.Write(FRules.Count);
                         for (var i = 0; i < FRules.Count; i++)
