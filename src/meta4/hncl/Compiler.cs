@@ -130,7 +130,7 @@ namespace Megalith.Tools.Hncl
         String source;
 
         const int cd_keyword = 1;
-        const int cd_identy = 2;
+        public const int cd_identy = 2;
         const int cd_charconst = 3;
         const int cd_intconst = 4;
         const int cd_floatconst = 5;

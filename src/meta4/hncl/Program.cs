@@ -28,11 +28,11 @@ namespace Megalith.Tools.Hncl
             FCompiler.LoadGrammar(exePath + "/hnc.digital", exePath + "/hnc.grammar");
             FCompiler.FireRule += Compiler_FireRule;
 
-            var logFilePath = args[0];
-            var refFilePath = args[1];
-            var objFilePath = Path.ChangeExtension(refFilePath, ".href");
+            var sourceFilePath = args[0];
+            var objFilePath = args[1];
+            var refFilePath = Path.ChangeExtension(objFilePath, ".href");
 
-            FOutputRoot = Path.GetDirectoryName(Path.GetFullPath(refFilePath));
+            FOutputRoot = Path.GetDirectoryName(Path.GetFullPath(objFilePath));
             FReferencesRoot = FOutputRoot;
 
             if (args.Length > 2)
@@ -40,20 +40,20 @@ namespace Megalith.Tools.Hncl
                 FReferencesRoot = args[2];
             }
 
-            FCompiler.SetTextToParse(File.ReadAllText(logFilePath));
+            FCompiler.SetTextToParse(File.ReadAllText(sourceFilePath));
 
             // разбор файла
-            var x = FCompiler.Parse();
-            var succeeded = x == Compiler.parse_success;
+            var result = FCompiler.Parse();
+            var succeeded = result == Compiler.parse_success;
 
-            while (x != Compiler.parse_success)
+            while (result != Compiler.parse_success)
             {
-                var y = FCompiler.GetLineWithError();
+                var errorLine = FCompiler.GetLineWithError();
 
-                Console.WriteLine("[ERROR] Error at line {0}, char {1}\n", (FCompiler.GetLine() + 1), y.Item2);
-                Console.WriteLine("--> " + y.Item1 + "^");
+                Console.WriteLine("[ERROR] Error at line {0}, char {1}\n", (FCompiler.GetLine() + 1), errorLine.Item2);
+                Console.WriteLine("--> " + errorLine.Item1 + "^");
 
-                x = FCompiler.ParseM();
+                result = FCompiler.ParseM();
             }
 
             // если все успешно выполнено, то записать откомпилированный в байт-код файл
@@ -61,9 +61,9 @@ namespace Megalith.Tools.Hncl
             {
                 if (args.Length >= 2)
                 {
-                    Console.WriteLine("[OK] Writing object file {0}", refFilePath);
+                    Console.WriteLine("[OK] Writing object file {0}", objFilePath);
 
-                    using (var writer = new BinaryWriter(File.Create(refFilePath)))
+                    using (var writer = new BinaryWriter(File.Create(objFilePath)))
                     {
                         writer.Write(FRules.Count);
                         for (var i = 0; i < FRules.Count; i++)
@@ -74,8 +74,7 @@ namespace Megalith.Tools.Hncl
                         {
                             var qi = FStack.Count - i - 1;
                             writer.Write(FStack[qi].Length);
-                            var rendition = System.Text.Encoding.GetEncoding(1251).GetBytes(FStack[qi]);
-                            writer.Write(rendition);
+                            writer.Write(System.Text.Encoding.GetEncoding(1251).GetBytes(FStack[qi]));
                         }
 
                         writer.Write(FStrings.Count);
@@ -83,12 +82,11 @@ namespace Megalith.Tools.Hncl
                         {
                             var qi = FStrings.Count - i - 1;
                             writer.Write(FStrings[qi].Length);
-                            var rendition = System.Text.Encoding.GetEncoding(1251).GetBytes(FStrings[qi]);
-                            writer.Write(rendition);
+                            writer.Write(System.Text.Encoding.GetEncoding(1251).GetBytes(FStrings[qi]));
                         }
                     }
 
-                    FCompiler.WriteReflectorData(objFilePath);
+                    FCompiler.WriteReflectorData(refFilePath);
                 }
             }
         }
@@ -98,7 +96,7 @@ namespace Megalith.Tools.Hncl
             int cnt = 0;
             foreach (var i in r.Right)
             {
-                if (i.Typecode == 0 && i.Code == 2)
+                if (i.Typecode == Compiler.cd_term && i.Code == Compiler.cd_identy)
                     cnt++;
             }
 
@@ -145,9 +143,7 @@ namespace Megalith.Tools.Hncl
                     FCompiler.Register(FStack[FStack.Count - 1], selectedType);
                     break;
                 case 22:
-                    var refFile = FStack.Last();
-
-                    string cname = refFile + ".href";
+                    string cname = FStack.Last() + ".href";
 
                     Console.WriteLine("[HNCL] importing {0}\n", cname);
 
