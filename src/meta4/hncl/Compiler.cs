@@ -61,10 +61,10 @@ namespace Megalith.Tools.Hncl
 
             using (var reader = new BinaryReader(File.OpenRead(fn)))
             {
-                var hardCoded = "I000001";
+                var signature = "I000001";
                 var pre = reader.ReadBytes(7);
 
-                if (hardCoded[0] == pre[0])
+                if (signature[0] == pre[0])
                 {
                     var terms = reader.ReadInt16();
                     for (var i = 0; i < terms; i++)
@@ -99,26 +99,22 @@ namespace Megalith.Tools.Hncl
             }
         }
 
-        public DRule RuleAtPos(int x)
+        public DRule RuleAtPos(int ruleNumber)
         {
-            if (x < FRules.Count)
+            if (ruleNumber < FRules.Count)
             {
-                return FRules[x];
+                return FRules[ruleNumber];
             }
 
             return null;
         }
     }
 
+    /// <summary>
+    /// <para>Compiler of HNC (external tables of grammar are used).</para>
+    /// </summary>
     class Compiler
     {
-        #region World Class | 1.07 | 3219
-
-        /// <summary>
-        /// <para>Compilator of HNC (external tables of grammar are used).</para>
-        /// </summary>
-
-
         const int at_shift = 1;
         const int at_reduce = 2;
         const int at_accept = 3;
@@ -185,11 +181,11 @@ namespace Megalith.Tools.Hncl
         /// <summary>
         /// Action.
         /// </summary>
-        private void PrepareAction(int x)
+        private void PrepareAction(int rows)
         {
             action_table = new List<List<XActionCell>>();
 
-            for (int i = 0; i < x; i++)
+            for (int i = 0; i < rows; i++)
             {
                 var row = new List<XActionCell>();
 
@@ -207,11 +203,11 @@ namespace Megalith.Tools.Hncl
         }
 
         
-        private void PrepareGoto(int x)
+        private void PrepareGoto(int rows)
         {
             goto_table = new List<List<int>>();
 
-            for (int i = 0; i < x; i++)
+            for (int i = 0; i < rows; i++)
             {
                 int rn = ntermcnt;
                 var row = new List<int>();
@@ -240,10 +236,10 @@ namespace Megalith.Tools.Hncl
             }
         }
 
-        public void Register(string a, string b)
+        public void Register(string name, string type)
         {
-            typedefs.Add(a, b);
-            localt.Add(a, b);
+            typedefs.Add(name, type);
+            localt.Add(name, type);
         }
 
 
@@ -260,18 +256,19 @@ namespace Megalith.Tools.Hncl
         }
 
         /// <summary>Preparing tables of grammar for domain independent run.</summary>
-        /// <param name="fn">File for tables</param>
-        public void LoadGrammar(string fn, string fn1)
+        /// <param name="tablesFile">File for tables</param>
+        /// <param name="rulesFile">File for rules</param>
+        public void LoadGrammar(string tablesFile, string rulesFile)
         {
             goto_table = new List<List<int>>();
             action_table = new List<List<XActionCell>>();
 
-            using (var reader = new BinaryReader(File.OpenRead(fn)))
+            using (var reader = new BinaryReader(File.OpenRead(tablesFile)))
             {
-                var hardCoded = "I000007";
+                var signature = "I000007";
                 var pre = reader.ReadBytes(7);
 
-                if (hardCoded[0] == pre[0])
+                if (signature[0] == pre[0])
                 {
                     termcnt = reader.ReadInt16();
 
@@ -332,10 +329,10 @@ namespace Megalith.Tools.Hncl
                     }
                 }
             }
-            digital_processor.LoadFromFile(fn1);
+            digital_processor.LoadFromFile(rulesFile);
         }
 
-        bool CheckDivider(char c)
+        bool IsWordCharacter(char c)
         {
             if (g_Namespace)
             {
@@ -763,7 +760,7 @@ namespace Megalith.Tools.Hncl
                             }
 
                             var word = "";
-                            while (counter < length && CheckDivider(source[counter]))
+                            while (counter < length && IsWordCharacter(source[counter]))
                             {
                                 word += source[counter];
                                 counter++;
@@ -789,7 +786,7 @@ namespace Megalith.Tools.Hncl
                     default:
                         {
                             var word = "";
-                            while (counter < length && CheckDivider(source[counter]))
+                            while (counter < length && IsWordCharacter(source[counter]))
                             {
                                 word += source[counter];
                                 counter++;
@@ -1014,7 +1011,7 @@ namespace Megalith.Tools.Hncl
 
         #region Reflection
 
-        static string SelectString(BinaryReader r)
+        static string ReadString(BinaryReader r)
         {
             List<byte> x = new List<byte>();
             while (r.PeekChar() != 0)
@@ -1033,8 +1030,8 @@ namespace Megalith.Tools.Hncl
                 Console.WriteLine("Loading {0}", path);
                 while (reader.PeekChar() != -1)
                 {
-                    var key = SelectString(reader);
-                    var value = SelectString(reader);
+                    var key = ReadString(reader);
+                    var value = ReadString(reader);
 
                     Console.WriteLine("{0} -> {1}", key, value);
 
@@ -1052,11 +1049,11 @@ namespace Megalith.Tools.Hncl
             f.Write((byte)0);
         }
 
-        public void WriteReflectorData(string s)
+        public void WriteReflectorData(string path)
         {
             if (localt.Count > 0)
             {
-                using (var writer = new BinaryWriter(File.Create(s)))
+                using (var writer = new BinaryWriter(File.Create(path)))
                 {
                     foreach (var k in localt)
                     {
@@ -1116,8 +1113,6 @@ namespace Megalith.Tools.Hncl
 
             return null;
         }
-
-        #endregion
 
         #endregion
     }
