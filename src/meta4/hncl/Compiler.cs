@@ -166,8 +166,8 @@ namespace Megalith.Tools.Hncl
         int line = 0;
         int length = 0;
 
-        readonly Stack<int> Stack1 = new Stack<int>();
-        readonly Stack<XCoder> Stack2 = new Stack<XCoder>();
+        readonly Stack<int> StateStack = new Stack<int>();
+        readonly Stack<XCoder> SymbolStack = new Stack<XCoder>();
 
         readonly Stack<String> Identy = new Stack<String>();
         readonly List<String> FStringConsts = new List<String>();
@@ -840,8 +840,8 @@ namespace Megalith.Tools.Hncl
             counter = 0;
             line = 0;
 
-            Stack1.Clear();
-            Stack1.Push(0);
+            StateStack.Clear();
+            StateStack.Push(0);
             
             Identy.Clear();
 
@@ -849,51 +849,49 @@ namespace Megalith.Tools.Hncl
             
             while (true)
             {
-                var x = lex.param - 1;
+                var column = lex.param - 1;
 
-                var currentTable = action_table[Stack1.Peek()];
+                var currentTable = action_table[StateStack.Peek()];
 
-                switch (currentTable[x].Code)
+                switch (currentTable[column].Code)
                 {
                     case at_shift:
                         {
                             var t = new XCoder();
                             t.Typecode = cd_term;
                             t.Code = lex.param;
-                            Stack2.Push(t);
+                            SymbolStack.Push(t);
 
-                            var curent = action_table[Stack1.Peek()][lex.param - 1];
-                            Stack1.Push(curent.Param);
+                            StateStack.Push(currentTable[column].Param);
 
                             GetLexeme();
                             break;
                         }
                     case at_reduce:
                         {
-                            var rule = digital_processor.RuleAtPos(action_table[Stack1.Peek()][lex.param - 1].Param);
+                            var rule = digital_processor.RuleAtPos(action_table[StateStack.Peek()][lex.param - 1].Param);
                             
                             if (rule != null)
                             {
-                                var ruleNumber = action_table[Stack1.Peek()][lex.param - 1].Param;
+                                var ruleNumber = action_table[StateStack.Peek()][lex.param - 1].Param;
 
                                 FireRule?.Invoke(ruleNumber);
 
                                 for (var c = 0; c < rule.Count; c++)
                                 {
-                                    Stack1.Pop();
-                                    Stack2.Pop();
+                                    StateStack.Pop();
+                                    SymbolStack.Pop();
                                 }
                                
-                                var x2 = Stack1.Peek();
+                                var state = StateStack.Peek();
 
                                 var coder = new XCoder();
                                 coder.Typecode = cd_nterm;
                                 coder.Code = rule.Left;
 
-                                Stack2.Push(coder);
+                                SymbolStack.Push(coder);
                                 
-                                int p2 = goto_table[x2][coder.Code - 1];
-                                Stack1.Push(p2);
+                                StateStack.Push(goto_table[state][coder.Code - 1]);
 
 
 
@@ -919,8 +917,8 @@ namespace Megalith.Tools.Hncl
 
         public int ParseM()
         {
-            Stack1.Clear();
-            Stack1.Push(0);
+            StateStack.Clear();
+            StateStack.Push(0);
 
             Identy.Clear();
             
@@ -934,7 +932,7 @@ namespace Megalith.Tools.Hncl
 
             if (counter >= length)
             {
-                return -7;
+                return parse_success;
             }
 
 
@@ -942,50 +940,48 @@ namespace Megalith.Tools.Hncl
 
             while (true)
             {
-                var x = lex.param - 1;
+                var column = lex.param - 1;
 
-                var currentTable = action_table[Stack1.Peek()];
+                var currentTable = action_table[StateStack.Peek()];
 
-                switch (currentTable[x].Code)
+                switch (currentTable[column].Code)
                 {
                     case at_shift:
                         {
                             var t = new XCoder();
                             t.Typecode = cd_term;
                             t.Code = lex.param;
-                            Stack2.Push(t);
+                            SymbolStack.Push(t);
 
-                            var curent = action_table[Stack1.Peek()][lex.param - 1];
-                            Stack1.Push(curent.Param);
+                            StateStack.Push(currentTable[column].Param);
 
                             GetLexeme();
                             break;
                         }
                     case at_reduce:
                         {
-                            var rule = digital_processor.RuleAtPos(action_table[Stack1.Peek()][lex.param - 1].Param);
+                            var rule = digital_processor.RuleAtPos(action_table[StateStack.Peek()][lex.param - 1].Param);
                             if (rule != null)
                             {
-                                var ruleNumber = action_table[Stack1.Peek()][lex.param - 1].Param;
+                                var ruleNumber = action_table[StateStack.Peek()][lex.param - 1].Param;
 
                                 FireRule?.Invoke(ruleNumber);
 
                                 for (var c = 0; c < rule.Count; c++)
                                 {
-                                    Stack1.Pop();
-                                    Stack2.Pop();
+                                    StateStack.Pop();
+                                    SymbolStack.Pop();
                                 }
 
-                                var x2 = Stack1.Peek();
+                                var state = StateStack.Peek();
 
                                 var coder = new XCoder();
                                 coder.Typecode = cd_nterm;
                                 coder.Code = rule.Left;
 
-                                Stack2.Push(coder);
+                                SymbolStack.Push(coder);
 
-                                int p2 = goto_table[x2][coder.Code - 1];
-                                Stack1.Push(p2);
+                                StateStack.Push(goto_table[state][coder.Code - 1]);
 
                                 
 
