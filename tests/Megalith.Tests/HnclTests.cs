@@ -51,12 +51,13 @@ namespace Megalith.Tests
 
             using (var process = Process.Start(start))
             {
+                // read while waiting, so that a long output cannot fill the pipe and stall hncl
+                var output = process.StandardOutput.ReadToEndAsync();
                 if (!process.WaitForExit(30000))
                     process.Kill();
-                var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
-                return output;
+                return output.Result;
             }
         }
 
